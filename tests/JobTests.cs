@@ -1,0 +1,183 @@
+using System;
+using System.IO;
+using System.Linq;
+using CorrosionAnomaly;
+using RimWorld;
+using UnityEngine;
+using Verse;
+using Verse.AI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class JobTests
+{
+    private static readonly string Root = FindRoot();
+    private Map map;
+
+    private static string FindRoot()
+    {
+        string dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "About", "About.xml")))
+            dir = Path.GetDirectoryName(dir);
+        return dir;
+    }
+
+    // The host loads the mod with a fresh config folder and starts a map with an activated monolith.
+    public JobTests()
+    {
+        StandInHost.ConfigFolder = Path.Combine(Path.GetTempPath(), "ca-tests-" + Guid.NewGuid());
+        StandInHost.LoadMod(Root);
+        StandInHost.Seed = 1;
+        map = StandInHost.StartGame();
+        Monolith monolith = (Monolith)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("VoidMonolith"));
+        monolith.level = 1;
+        GenSpawn.Spawn(monolith, new IntVec3(5, 0, 5), map);
+    }
+
+    private Pawn Colonist()
+    {
+        Pawn pawn = PawnGenerator.GeneratePawn(DefDatabase<PawnKindDef>.GetNamed("Colonist"), Faction.OfPlayer);
+        GenSpawn.Spawn(pawn, new IntVec3(10, 0, 10), map);
+        return pawn;
+    }
+
+    private static void Break(Pawn pawn) => pawn.mindState.mentalStateHandler.TryStartMentalState(DefDatabase<MentalStateDef>.GetNamed("Berserk"));
+
+    private Pawn Manifesting()
+    {
+        CorrosionAnomalyMod.Settings.globalChanceMultiplier = 5f;
+        Pawn pawn = Colonist();
+        Break(pawn);
+        StandInHost.Tick();
+        return pawn;
+    }
+
+    private Pawn Converted(Pawn pawn)
+    {
+        StandInHost.Tick(CorrosionAnomalyMod.Settings.WarningDurationTicks + 60);
+        return map.mapPawns.AllPawnsSpawned.Single(p => p.Faction != Faction.OfPlayer);
+    }
+
+    [Fact]
+    public void StartLoadsModDefsStringsAndSettings()
+    {
+        Assert.NotNull(LoadedModManager.GetMod<CorrosionAnomalyMod>());
+        Assert.Contains(((HediffWithComps)HediffMaker.MakeHediff(CADefOf.CA_CorrosionManifesting, null)).comps, c => c is HediffComp_Disappears);
+        Pawn pawn = Colonist();
+        Assert.Contains(pawn.LabelShortCap, (string)"CA_CorrosionManifesting_LetterText".Translate(pawn.Named("PAWN")));
+    }
+
+    [Fact]
+    public void SettingsPageDrawsAndClicksAreStored()
+    {
+        Mod mod = LoadedModManager.GetMod<CorrosionAnomalyMod>();
+        StandInHost.ShowModSettings(mod);
+        Assert.DoesNotContain(StandInHost.drawn, d => d.Key.Contains("CA_"));
+        Rect children = StandInHost.drawn.First(d => d.Key.Contains("Affect children")).Value;
+        Rect multiplier = StandInHost.drawn.SkipWhile(d => !d.Key.Contains("Global chance")).First(d => d.Key.StartsWith("Slider")).Value;
+        StandInHost.QueueClick(children.center);
+        StandInHost.QueueClick(new Vector2(multiplier.x + multiplier.width * 0.5f, multiplier.center.y));
+        StandInHost.ShowModSettings(mod);
+        StandInHost.LoadMod(Root);
+        Assert.True(CorrosionAnomalyMod.Settings.affectChildren);
+        Assert.Equal(2.5f, CorrosionAnomalyMod.Settings.globalChanceMultiplier, 2);
+    }
+
+    [Fact]
+    public void BreakRollsAndManifests()
+    {
+        Pawn pawn = Manifesting();
+        Hediff warning = pawn.health.hediffSet.GetFirstHediffOfDef(CADefOf.CA_CorrosionManifesting);
+        Assert.Equal(3600 + 600, ((HediffWithComps)warning).comps.OfType<HediffComp_Disappears>().Single().ticksToDisappear);
+        Assert.Single(Find.LetterStack.letters);
+        Assert.Single(Messages.received);
+    }
+
+    [Fact]
+    public void CountdownCancelledWhenDowned()
+    {
+        Pawn pawn = Manifesting();
+        HealthUtility.DamageUntilDowned(pawn);
+        StandInHost.Tick(60);
+        Assert.Null(pawn.health.hediffSet.GetFirstHediffOfDef(CADefOf.CA_CorrosionManifesting));
+        Assert.Contains(Messages.received, m => m.Contains("stopped"));
+    }
+
+    [Fact]
+    public void ConversionReplacesColonistWithAllowedCreature()
+    {
+        Pawn pawn = Manifesting();
+        IntVec3 cell = pawn.Position;
+        Pawn creature = Converted(pawn);
+        Assert.False(pawn.Spawned);
+        Assert.Null(pawn.MentalState);
+        Assert.Equal(cell, creature.Position);
+        Assert.True(CorrosionAnomalyMod.Settings.AllowsAnomalyDef(creature.kindDef.defName) || creature.kindDef.defName == "Fleshbeast");
+    }
+
+    [Fact]
+    public void DowningCreatureRecoversColonist()
+    {
+        Pawn pawn = Manifesting();
+        Pawn creature = Converted(pawn);
+        HealthUtility.DamageUntilDowned(creature);
+        StandInHost.Tick(60);
+        Assert.True(pawn.Spawned);
+        Assert.NotNull(pawn.health.hediffSet.GetFirstHediffOfDef(CADefOf.CA_PostCorrosionTrauma));
+        Assert.NotNull(pawn.health.hediffSet.GetFirstHediffOfDef(CADefOf.CA_IdentityStabilized));
+        Assert.Equal("Colonist recovered", Find.LetterStack.letters.Last().label);
+    }
+
+    [Fact]
+    public void SavedRecordLoadsAndStillResolves()
+    {
+        Pawn pawn = Manifesting();
+        Converted(pawn);
+        string path = Path.Combine(StandInHost.ConfigFolder, "map.xml");
+        StandInHost.SaveMap(path);
+        map = StandInHost.LoadMap(path);
+        Pawn creature = map.mapPawns.AllPawnsSpawned.Single(p => p.Faction != Faction.OfPlayer);
+        HealthUtility.DamageUntilDowned(creature);
+        StandInHost.Tick(60);
+        Pawn back = map.mapPawns.AllPawnsSpawned.Single(p => p.thingIDNumber == pawn.thingIDNumber);
+        Assert.Equal(pawn.LabelShortCap, back.LabelShortCap);
+    }
+
+    [Theory]
+    [InlineData("Berserk", 0.15f)]
+    [InlineData("Wander_Sad", 0f)]
+    [InlineData("Tantrum", 0.05f)]
+    public void ChanceFollowsBreakSeverity(string state, float chance)
+    {
+        Pawn pawn = Colonist();
+        pawn.mindState.mentalStateHandler.TryStartMentalState(DefDatabase<MentalStateDef>.GetNamed(state));
+        Assert.Equal(chance, CorrosionUtility.GetChanceForMentalState(pawn), 3);
+        CorrosionAnomalyMod.Settings.globalChanceMultiplier = 10f;
+        Assert.Equal(Math.Min(1f, chance * 10f), CorrosionUtility.GetChanceForMentalState(pawn), 3);
+    }
+
+    [Fact]
+    public void TargetRules()
+    {
+        Pawn pawn = Colonist();
+        Assert.True(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+        pawn.ageTracker.AgeBiologicalTicks = 12 * 3600000L;
+        Assert.False(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+        pawn.ageTracker.AgeBiologicalTicks = 13 * 3600000L;
+        Assert.True(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+        pawn.guestStatus = GuestStatus.Slave;
+        Assert.False(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+        pawn.guestStatus = null;
+        CorrosionUtility.AddOrRefreshHediff(pawn, CADefOf.CA_IdentityStabilized, 100);
+        Assert.False(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+    }
+
+    [Fact]
+    public void DormantMonolithIsNotActive()
+    {
+        ((Monolith)map.listerThings.AllThings.Single(t => t is Monolith)).level = 0;
+        Assert.False(CorrosionUtility.HasActiveMonolith(map));
+        Assert.False(CorrosionUtility.IsValidCorrosionTarget(Colonist(), map));
+    }
+}
