@@ -180,4 +180,39 @@ public class JobTests
         Assert.False(CorrosionUtility.HasActiveMonolith(map));
         Assert.False(CorrosionUtility.IsValidCorrosionTarget(Colonist(), map));
     }
+
+    [Theory]
+    [InlineData(false, false, false)]
+    [InlineData(true, true, false)]
+    [InlineData(true, false, true)]
+    public void KilledCreatureFollowsRecoverySettings(bool allowRecovery, bool allowLoss, bool recovered)
+    {
+        CorrosionAnomalyMod.Settings.allowRecovery = allowRecovery;
+        CorrosionAnomalyMod.Settings.allowPermanentColonistLoss = allowLoss;
+        Pawn pawn = Manifesting();
+        Converted(pawn).Kill();
+        StandInHost.Tick(60);
+        Assert.Equal(recovered, pawn.Spawned);
+        Assert.Equal(!recovered, pawn.Destroyed);
+    }
+
+    [Fact]
+    public void NoAllowedKindKeepsColonist()
+    {
+        CorrosionSettings s = CorrosionAnomalyMod.Settings;
+        s.allowGhoul = s.allowSightstealer = s.allowFleshbeastVariants = s.allowGorehulk = false;
+        Pawn pawn = Manifesting();
+        StandInHost.Tick(s.WarningDurationTicks + 60);
+        Assert.True(pawn.Spawned);
+        Assert.Contains(Messages.received, m => m.Contains("No allowed creature"));
+    }
+
+    [Fact]
+    public void AnesthesiaCancelsCountdown()
+    {
+        Pawn pawn = Manifesting();
+        pawn.health.AddHediff(HediffMaker.MakeHediff(DefDatabase<HediffDef>.GetNamed("Anesthetic"), pawn));
+        StandInHost.Tick(60);
+        Assert.Null(pawn.health.hediffSet.GetFirstHediffOfDef(CADefOf.CA_CorrosionManifesting));
+    }
 }
