@@ -116,7 +116,7 @@ namespace Verse
             ModContentPack content = new ModContentPack { RootDir = rootDir, Name = about["name"]?.InnerText, PackageId = about["packageId"]?.InnerText };
             assemblies = new List<Assembly> { typeof(StandInHost).Assembly };
             assemblies.AddRange(Files(rootDir, "Assemblies", "*.dll").Select(LoadAssembly));
-            foreach (Type type in assemblies.Skip(1).SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(typeof(Mod)) && !t.IsAbstract))
+            foreach (Type type in Subclasses(typeof(Mod)))
                 LoadedModManager.mods.Add((Mod)Activator.CreateInstance(type, content));
             XmlDocument core = new XmlDocument();
             core.Load(typeof(StandInHost).Assembly.GetManifestResourceStream("Core.xml"));
@@ -153,6 +153,9 @@ namespace Verse
             try { return Assembly.Load(name); }
             catch (IOException) { return Assembly.LoadFrom(path); }
         }
+
+        private static IEnumerable<Type> Subclasses(Type baseType) =>
+            assemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(baseType) && !t.IsAbstract);
 
         internal static Type FindType(string name) =>
             assemblies.Select(a => a.GetType(name) ?? a.GetTypes().FirstOrDefault(t => t.Name == name)).FirstOrDefault(t => t != null)
@@ -225,7 +228,7 @@ namespace Verse
             Messages.received.Clear();
             Map map = new Map();
             Find.game = new Game { map = map };
-            foreach (Type type in assemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(typeof(MapComponent)) && !t.IsAbstract))
+            foreach (Type type in Subclasses(typeof(MapComponent)))
                 map.components.Add((MapComponent)Activator.CreateInstance(type, map));
             return map;
         }
@@ -289,8 +292,11 @@ namespace Verse
 
         internal static bool Clicked(Rect rect, out Vector2 point)
         {
-            point = clicks.FirstOrDefault(rect.Contains);
-            return clicks.Remove(point) && rect.Contains(point);
+            int i = clicks.FindIndex(rect.Contains);
+            point = i < 0 ? default(Vector2) : clicks[i];
+            if (i >= 0)
+                clicks.RemoveAt(i);
+            return i >= 0;
         }
     }
 }
