@@ -130,6 +130,24 @@ public class JobTests
     }
 
     [Fact]
+    public void RecoveryTimersFollowSettingsAndRefreshDoesNotStack()
+    {
+        CorrosionAnomalyMod.Settings.postCorrosionTraumaDays = 0.5f;
+        CorrosionAnomalyMod.Settings.recoveredCooldownDays = 2f;
+        Pawn pawn = Manifesting();
+        HealthUtility.DamageUntilDowned(Converted(pawn));
+        StandInHost.Tick(60);
+        Assert.InRange(Ticks(pawn, CADefOf.CA_PostCorrosionTrauma), 30000 - 60, 30000);
+        Assert.InRange(Ticks(pawn, CADefOf.CA_IdentityStabilized), 120000 - 60, 120000);
+        CorrosionUtility.AddOrRefreshHediff(pawn, CADefOf.CA_IdentityStabilized, 500);
+        Assert.Single(pawn.health.hediffSet.hediffs, h => h.def == CADefOf.CA_IdentityStabilized);
+        Assert.Equal(500, Ticks(pawn, CADefOf.CA_IdentityStabilized));
+    }
+
+    private static int Ticks(Pawn pawn, HediffDef def) =>
+        ((HediffWithComps)pawn.health.hediffSet.GetFirstHediffOfDef(def)).comps.OfType<HediffComp_Disappears>().Single().ticksToDisappear;
+
+    [Fact]
     public void SavedRecordLoadsAndStillResolves()
     {
         Pawn pawn = Manifesting();
@@ -160,18 +178,67 @@ public class JobTests
     [Fact]
     public void TargetRules()
     {
+        CorrosionSettings s = CorrosionAnomalyMod.Settings;
         Pawn pawn = Colonist();
-        Assert.True(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+        Func<bool> valid = () => CorrosionUtility.IsValidCorrosionTarget(pawn, map);
+        Assert.True(valid());
+        s.enableCorrosionSystem = false;
+        Assert.False(valid());
+        s.enableCorrosionSystem = true;
         pawn.ageTracker.AgeBiologicalTicks = 12 * 3600000L;
-        Assert.False(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+        Assert.False(valid());
         pawn.ageTracker.AgeBiologicalTicks = 13 * 3600000L;
-        Assert.True(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+        Assert.True(valid());
         pawn.guestStatus = GuestStatus.Slave;
-        Assert.False(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+        Assert.False(valid());
+        pawn.guestStatus = GuestStatus.Prisoner;
+        Assert.False(valid());
+        s.affectPrisoners = true;
+        Assert.True(valid());
         pawn.guestStatus = null;
-        CorrosionUtility.AddOrRefreshHediff(pawn, CADefOf.CA_IdentityStabilized, 100);
-        Assert.False(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+        pawn.SetFaction(Find.FactionManager.AllFactionsListForReading.First(f => !f.def.isPlayer));
+        Assert.False(valid());
+        pawn.SetFaction(Faction.OfPlayer);
+        foreach (HediffDef def in new[] { CADefOf.CA_CorrosionManifesting, CADefOf.CA_PostCorrosionTrauma, CADefOf.CA_IdentityStabilized })
+        {
+            CorrosionUtility.AddOrRefreshHediff(pawn, def, 100);
+            Assert.False(valid());
+            CorrosionUtility.RemoveHediff(pawn, def);
+        }
+        pawn.def = new ThingDef { defName = "Alien", race = new RaceProperties { humanlike = true } };
+        Assert.True(valid());
+        s.affectModdedHumanlikes = false;
+        Assert.False(valid());
+        s.affectModdedHumanlikes = true;
+        pawn.def.race.humanlike = false;
+        Assert.False(valid());
     }
+
+    [Fact]
+    public void MonolithRequiredAndReadFromItsState()
+    {
+        map.listerThings.AllThings.Single(t => t is Monolith).Destroy();
+        Pawn pawn = Colonist();
+        Assert.False(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+        CorrosionAnomalyMod.Settings.requireActiveMonolith = false;
+        Assert.True(CorrosionUtility.IsValidCorrosionTarget(pawn, map));
+        FlagMonolith flagged = new FlagMonolith { def = new ThingDef { defName = "OtherMonolith" } };
+        GenSpawn.Spawn(flagged, new IntVec3(5, 0, 5), map);
+        Assert.False(CorrosionUtility.HasActiveMonolith(map));
+        flagged.isActive = true;
+        Assert.True(CorrosionUtility.HasActiveMonolith(map));
+        flagged.Destroy();
+        ThingWithComps withComp = new ThingWithComps { def = flagged.def };
+        FlagComp comp = new FlagComp();
+        withComp.AllComps.Add(comp);
+        GenSpawn.Spawn(withComp, new IntVec3(5, 0, 5), map);
+        Assert.False(CorrosionUtility.HasActiveMonolith(map));
+        comp.wasActivated = true;
+        Assert.True(CorrosionUtility.HasActiveMonolith(map));
+    }
+
+    private class FlagMonolith : Thing { public bool isActive; }
+    private class FlagComp : ThingComp { public bool wasActivated; }
 
     [Fact]
     public void DormantMonolithIsNotActive()
@@ -182,15 +249,26 @@ public class JobTests
     }
 
     [Theory]
-    [InlineData(false, false, false)]
-    [InlineData(true, true, false)]
-    [InlineData(true, false, true)]
-    public void KilledCreatureFollowsRecoverySettings(bool allowRecovery, bool allowLoss, bool recovered)
+    [InlineData("down", false, false, false)]
+    [InlineData("down", true, true, true)]
+    [InlineData("kill", false, false, false)]
+    [InlineData("kill", true, true, false)]
+    [InlineData("kill", true, false, true)]
+    [InlineData("destroy", false, false, false)]
+    [InlineData("destroy", true, true, false)]
+    [InlineData("destroy", true, false, true)]
+    public void ResolutionFollowsRecoverySettings(string end, bool allowRecovery, bool allowLoss, bool recovered)
     {
         CorrosionAnomalyMod.Settings.allowRecovery = allowRecovery;
         CorrosionAnomalyMod.Settings.allowPermanentColonistLoss = allowLoss;
         Pawn pawn = Manifesting();
-        Converted(pawn).Kill();
+        Pawn creature = Converted(pawn);
+        if (end == "down")
+            HealthUtility.DamageUntilDowned(creature);
+        else if (end == "kill")
+            creature.Kill();
+        else
+            creature.Destroy();
         StandInHost.Tick(60);
         Assert.Equal(recovered, pawn.Spawned);
         Assert.Equal(!recovered, pawn.Destroyed);
@@ -205,6 +283,58 @@ public class JobTests
         StandInHost.Tick(s.WarningDurationTicks + 60);
         Assert.True(pawn.Spawned);
         Assert.Contains(Messages.received, m => m.Contains("No allowed creature"));
+    }
+
+    [Fact]
+    public void CountdownDroppedWhenWarningRemoved()
+    {
+        Pawn pawn = Manifesting();
+        CorrosionUtility.RemoveHediff(pawn, CADefOf.CA_CorrosionManifesting);
+        StandInHost.Tick(CorrosionAnomalyMod.Settings.WarningDurationTicks + 60);
+        Assert.True(pawn.Spawned);
+    }
+
+    [Fact]
+    public void SecondBreakRollsOnlyAfterFirstEnded()
+    {
+        CorrosionAnomalyMod.Settings.globalChanceMultiplier = 0f;
+        Pawn pawn = Colonist();
+        Break(pawn);
+        StandInHost.Tick(60);
+        CorrosionAnomalyMod.Settings.globalChanceMultiplier = 5f;
+        StandInHost.Tick(60);
+        Assert.Null(pawn.health.hediffSet.GetFirstHediffOfDef(CADefOf.CA_CorrosionManifesting));
+        pawn.MentalState.RecoverFromState();
+        StandInHost.Tick(60);
+        Break(pawn);
+        StandInHost.Tick(60);
+        Assert.NotNull(pawn.health.hediffSet.GetFirstHediffOfDef(CADefOf.CA_CorrosionManifesting));
+    }
+
+    [Fact]
+    public void CountdownGoesOnAfterLoad()
+    {
+        Pawn pawn = Manifesting();
+        string path = Path.Combine(StandInHost.ConfigFolder, "map.xml");
+        StandInHost.SaveMap(path);
+        map = StandInHost.LoadMap(path);
+        Converted(pawn);
+        Assert.DoesNotContain(map.mapPawns.AllPawnsSpawned, p => p.thingIDNumber == pawn.thingIDNumber);
+    }
+
+    [Fact]
+    public void SettingsFileMissingKeyGivesDefault()
+    {
+        CorrosionAnomalyMod.Settings.affectSlaves = true;
+        CorrosionAnomalyMod.Settings.allowGhoul = false;
+        CorrosionAnomalyMod.Settings.Write();
+        string file = Directory.GetFiles(StandInHost.ConfigFolder, "*.xml").Single();
+        System.Xml.Linq.XDocument doc = System.Xml.Linq.XDocument.Load(file);
+        doc.Descendants("allowGhoul").Single().Remove();
+        doc.Save(file);
+        StandInHost.LoadMod(Root);
+        Assert.True(CorrosionAnomalyMod.Settings.affectSlaves);
+        Assert.True(CorrosionAnomalyMod.Settings.allowGhoul);
     }
 
     [Fact]
