@@ -163,13 +163,13 @@ public class JobTests
     }
 
     [Theory]
-    [InlineData("Berserk", 0.15f)]
+    [InlineData("Wander_Berserk", 0.15f)]
     [InlineData("Wander_Sad", 0f)]
     [InlineData("Tantrum", 0.05f)]
     public void ChanceFollowsBreakSeverity(string state, float chance)
     {
         Pawn pawn = Colonist();
-        pawn.mindState.mentalStateHandler.TryStartMentalState(DefDatabase<MentalStateDef>.GetNamed(state));
+        pawn.mindState.mentalStateHandler.TryStartMentalState(new MentalStateDef { defName = state });
         Assert.Equal(chance, CorrosionUtility.GetChanceForMentalState(pawn), 3);
         CorrosionAnomalyMod.Settings.globalChanceMultiplier = 10f;
         Assert.Equal(Math.Min(1f, chance * 10f), CorrosionUtility.GetChanceForMentalState(pawn), 3);
