@@ -74,9 +74,9 @@ namespace CorrosionAnomaly
             if (!settings.affectModdedHumanlikes && pawn.def != ThingDefOf.Human)
                 return false;
 
-            // Only pawns of the player's own faction go on; any other faction is rejected here
-            // before the slave and prisoner settings are looked at.
-            if (pawn.Faction != Faction.OfPlayer)
+            // Only pawns of the player's own faction or the colony's prisoners, who keep their own
+            // faction, go on; any other faction is rejected before the slave and prisoner settings.
+            if (pawn.Faction != Faction.OfPlayer && !GetBoolProperty(pawn, "IsPrisonerOfColony"))
                 return false;
 
             // A null ageTracker skips the age test, so such a pawn is not rejected as a child;

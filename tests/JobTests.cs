@@ -191,12 +191,13 @@ public class JobTests
         Assert.True(valid());
         pawn.guestStatus = GuestStatus.Slave;
         Assert.False(valid());
+        // A colony prisoner keeps its own faction.
         pawn.guestStatus = GuestStatus.Prisoner;
+        pawn.SetFaction(Find.FactionManager.AllFactionsListForReading.First(f => !f.def.isPlayer));
         Assert.False(valid());
         s.affectPrisoners = true;
         Assert.True(valid());
         pawn.guestStatus = null;
-        pawn.SetFaction(Find.FactionManager.AllFactionsListForReading.First(f => !f.def.isPlayer));
         Assert.False(valid());
         pawn.SetFaction(Faction.OfPlayer);
         foreach (HediffDef def in new[] { CADefOf.CA_CorrosionManifesting, CADefOf.CA_PostCorrosionTrauma, CADefOf.CA_IdentityStabilized })
