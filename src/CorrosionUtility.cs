@@ -114,14 +114,14 @@ namespace CorrosionAnomaly
             if (pawn?.health?.hediffSet == null)
                 return true;
 
-            bool hasWarningOrCommunion =
+            bool hasWarningOrTrauma =
                 pawn.health.hediffSet.GetFirstHediffOfDef(CADefOf.CA_CorrosionManifesting) != null ||
                 pawn.health.hediffSet.GetFirstHediffOfDef(CADefOf.CA_PostCorrosionTrauma) != null;
 
             bool hasStabilizedIdentity =
                 pawn.health.hediffSet.GetFirstHediffOfDef(CADefOf.CA_IdentityStabilized) != null;
 
-            return hasWarningOrCommunion || hasStabilizedIdentity;
+            return hasWarningOrTrauma || hasStabilizedIdentity;
         }
 
         /// <summary>
@@ -1078,7 +1078,7 @@ namespace CorrosionAnomaly
             bool hasTree =
                 name.IndexOf("Tree", StringComparison.OrdinalIgnoreCase) >= 0;
 
-            bool hasCommunionAgony =
+            bool hasActionWord =
                 name.IndexOf("Scream", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 name.IndexOf("Agony", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 name.IndexOf("Pain", StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -1088,7 +1088,7 @@ namespace CorrosionAnomaly
                 name.IndexOf("Damage", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 name.IndexOf("Progress", StringComparison.OrdinalIgnoreCase) >= 0;
 
-            return hasAnima && (hasTree || hasCommunionAgony);
+            return hasAnima && (hasTree || hasActionWord);
         }
 
         /// <summary>
