@@ -137,14 +137,10 @@ namespace CorrosionAnomaly
             if (map?.listerThings == null)
                 return false;
 
-            bool foundMonolith = false;
-
             foreach (Thing thing in map.listerThings.AllThings)
             {
                 if (!IsMonolithThing(thing))
                     continue;
-
-                foundMonolith = true;
 
                 // A monolith that still shows an activation command to the player is taken as not
                 // yet active, and nothing else on it is checked.
@@ -202,7 +198,7 @@ namespace CorrosionAnomaly
                 return true;
             }
 
-            return !foundMonolith && false;
+            return false;
         }
 
         /// <summary>
@@ -306,9 +302,7 @@ namespace CorrosionAnomaly
                 if (property.PropertyType != typeof(bool))
                     continue;
 
-                string name = property.Name;
-
-                if (!LooksLikeActivationName(name))
+                if (!LooksLikeActivationName(property.Name))
                     continue;
 
                 try
@@ -327,9 +321,7 @@ namespace CorrosionAnomaly
                 if (field.FieldType != typeof(bool))
                     continue;
 
-                string name = field.Name;
-
-                if (!LooksLikeActivationName(name))
+                if (!LooksLikeActivationName(field.Name))
                     continue;
 
                 try
